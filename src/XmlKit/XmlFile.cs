@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using System.Xml;
 
 using TELTATRO.CoreKit;
@@ -149,6 +150,7 @@ namespace TELTATRO.XmlKit
 			Directory.CreateDirectory(url.ToFolder().ToFileSystemPath());
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.Indent = true;
+			settings.Encoding = new UTF8Encoding(false);
 			using (XmlWriter writer = XmlWriter.Create(url.ToFileSystemPath(), settings))
 			{
 				writer.WriteStartDocument();
