@@ -73,7 +73,7 @@ namespace TELTATRO.DitaKit.Tests
 		[Fact]
 		public void Table_TitleTgroupColspecsBodyAndSpans()
 		{
-			XmlDocument d = w.Convert("a.htm", "<table><col style=\"width: 2in\" /><caption>Cap</caption><thead><tr><td>H1</td><td>H2</td><td>H3</td></tr></thead>"
+			XmlDocument d = w.Convert("a.htm", "<table><col style=\"width: 2in\" /><caption>Cap</caption><thead><tr><td colspan=\"2\">H1</td><td>H3</td></tr></thead>"
 				+ "<tr><td rowspan=\"3\" style=\"text-align: center; vertical-align: top\">A</td><td colspan=\"2\">B</td></tr></table>");
 			XmlNode table = d.SelectSingleNode("//table");
 
