@@ -17,7 +17,7 @@ namespace TELTATRO.CoreKit
 		}
 
 		/// <summary>
-		/// The text for the string id of the type's namespace in the first language of the list
+		/// The text for the string id of the type's namespace for the languages of the list
 		/// </summary>
 		public static string Get(StringList langs, Type type, int id, string s)
 		{
