@@ -260,7 +260,8 @@ namespace TELTATRO.CoreKit
 		public Url ToAbsolute(IUrl folder)
 		{
 			if (IsAbsolute) return new Url(this);
-			return new Url(folder.ToUrl().FolderPath + mPath, mFragment, folder.ToUrl().mIsWeb);
+			Url f = folder.ToUrl();
+			return new Url(f.FolderPath + mPath, mFragment, f.mIsWeb);
 		}
 
 		/// <summary> The address as a Url </summary>
