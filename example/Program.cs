@@ -34,8 +34,9 @@ namespace TELTATRO.DitaKit.Example
 			exporter.Stylesheet = new CssComputedStylesheet(ToUrl(File.Exists(css) ? css : Path.Combine(AppContext.BaseDirectory, "Styles.css")));
 			exporter.BaseFolder = ToUrl(source + "/");
 			exporter.TargetFolder = ToUrl(output + "/");
+			string links = Path.Combine(source, "IndexLinks.xml");
 			XmlDocument indexLinks = new XmlDocument();
-			if (File.Exists(Path.Combine(source, "IndexLinks.xml"))) indexLinks.Load(Path.Combine(source, "IndexLinks.xml"));
+			if (File.Exists(links)) indexLinks.Load(links);
 			else indexLinks.LoadXml("<IndexLinks/>");
 			exporter.IndexLinkRootNode = indexLinks.DocumentElement;
 			exporter.VariableSource = new VariableFile(Path.Combine(source, "Variables.txt"));
