@@ -5,6 +5,7 @@ using TELTATRO.XmlKit;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.Linq;
 using System.Resources;
 using System.Xml;
 
@@ -215,16 +216,17 @@ namespace TELTATRO.DitaKit
 			}
 
 			// The column count comes from the first XHTML row, with colspans summed. For example,
-			// td, td colspan=3 gives 4 columns. Only td cells are counted.
+			// td, td colspan=3 gives 4 columns. Header cells (th) count like td cells.
 			XmlNode firstRow = htmlRoot.LookupDecendant("tr");
 
 			if (firstRow != null)
 			{
 				XmlNodeList tds = firstRow.LookupChildren("td");
+				XmlNodeList ths = firstRow.LookupChildren("th");
 
 				int columns = 0;
 
-				foreach (XmlNode child in tds)
+				foreach (XmlNode child in tds.Cast<XmlNode>().Concat(ths.Cast<XmlNode>()))
 				{
 					int colspan = child.GetAttributeInt("colspan", -1);
 					if (colspan == -1)
@@ -1427,6 +1429,9 @@ namespace TELTATRO.DitaKit
 					break;
 				case "concept":
 					newFile = new ConceptDitaXmlFile();
+					break;
+				default:
+					newFile = new TopicDitaXmlFile();
 					break;
 			}
 			mTargetDocument = newFile;

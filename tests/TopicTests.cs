@@ -33,7 +33,8 @@ namespace TELTATRO.DitaKit.Tests
 		[InlineData("class=\"reference\"", "/reference/refbody/section/p")]
 		[InlineData("class=\"topic\"", "/topic/body/p")]
 		[InlineData("class=\"cssconcept\"", "/concept/conbody/p")]
-		public void TopicType_ComesFromHtmlClassOrStylesheet(string html, string path)
+		[InlineData("", "/topic/body/p")]
+		public void TopicType_ComesFromHtmlClassOrStylesheetElseTopic(string html, string path)
 		{
 			Assert.Equal("x", w.Convert("a.htm", "<p>x</p>", html).At(path));
 		}
@@ -73,7 +74,7 @@ namespace TELTATRO.DitaKit.Tests
 		[Fact]
 		public void Table_TitleTgroupColspecsBodyAndSpans()
 		{
-			XmlDocument d = w.Convert("a.htm", "<table><col style=\"width: 2in\" /><caption>Cap</caption><thead><tr><td colspan=\"2\">H1</td><td>H3</td></tr></thead>"
+			XmlDocument d = w.Convert("a.htm", "<table><col style=\"width: 2in\" /><caption>Cap</caption><thead><tr><th colspan=\"2\">H1</th><td>H3</td></tr></thead>"
 				+ "<tr><td rowspan=\"3\" style=\"text-align: center; vertical-align: top\">A</td><td colspan=\"2\">B</td></tr></table>");
 			XmlNode table = d.SelectSingleNode("//table");
 
