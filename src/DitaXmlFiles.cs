@@ -326,7 +326,7 @@ namespace TELTATRO.DitaKit
 					if (Root == null) return null;
 					mReachableFiles = new UrlList();
 					//--
-					ParseDitaMapLinks(Root);
+					ParseDitaMapLinks(Root, SourceUrl);
 					ParseRelTableLinks();
 				}
 				return mReachableFiles;
@@ -400,7 +400,8 @@ namespace TELTATRO.DitaKit
 		/// Parses the TOC section of the Ditamap
 		/// </summary>
 		/// <param name="root"></param>
-		protected void ParseDitaMapLinks(XmlNode root)
+		/// <param name="mapFile">the map that holds root, whose folder its hrefs resolve against</param>
+		protected void ParseDitaMapLinks(XmlNode root, IUrl mapFile)
 		{
 			//frontmatter - Any material at the beginning of the book, such as a preface or a dedication.
 			//backmatter - Any material at the end of the book, such as an appendix, a glossary
@@ -437,7 +438,7 @@ namespace TELTATRO.DitaKit
 					// without reading an href of their own.
 					if (name == "frontmatter" || name == "backmatter" || name == "topichead" || name == "topicgroup")
 					{
-						ParseDitaMapLinks(node);
+						ParseDitaMapLinks(node, mapFile);
 					}
 					else
 					{
@@ -447,9 +448,9 @@ namespace TELTATRO.DitaKit
 						string openAs = node.GetAttributeString("format", "dita", true, null, true);
 						if (Url.IsDitaFileExtension(openAs))
 						{
-							// The href is resolved against the map's own folder, including for
-							// entries found inside nested maps.
-							Url mapReferencedFile = new Url(SourceUrl.ToFolder(), href);
+							// The href is resolved against the folder of the map that holds it, so
+							// entries of a nested map resolve against the nested map's folder.
+							Url mapReferencedFile = new Url(mapFile.ToFolder(), href);
 							mapReferencedFile.OpenAs = openAs;
 							// An entry without an href, or one whose file is missing, adds
 							// nothing. Its children are still walked below.
@@ -457,15 +458,17 @@ namespace TELTATRO.DitaKit
 							{
 								if (mapReferencedFile.DoesFileExist())
 								{
-									// A nested map is not listed itself. Its entries are walked
-									// from its own root, and continue skips the children of this
-									// node. The repeat check relies on AddUnique alone, so two
-									// maps that reference each other recurse without end.
+									// A nested map is listed, so a copy takes it along, and its
+									// entries are walked from its own root; continue skips the
+									// children of this node. A map already listed is not walked
+									// again, so two maps that reference each other end.
 									if (openAs == "ditamap")
 									{
+										if (mReachableFiles.Contains(mapReferencedFile)) continue;
+										mReachableFiles.Add(mapReferencedFile);
 										XmlDocument dr = new XmlDocument();
 										dr.LoadWithoutDocTypeDita(mapReferencedFile);
-										ParseDitaMapLinks(dr.DocumentElement);
+										ParseDitaMapLinks(dr.DocumentElement, mapReferencedFile);
 										continue;
 									}
 									else
@@ -477,7 +480,7 @@ namespace TELTATRO.DitaKit
 							// Children of a topicref or book section can hold further topicrefs,
 							// so the walk descends after handling the entry itself. Entries whose
 							// format is not a DITA type are skipped together with their children.
-							ParseDitaMapLinks(node);
+							ParseDitaMapLinks(node, mapFile);
 						}
 					}
 				}
@@ -517,8 +520,8 @@ namespace TELTATRO.DitaKit
 			foreach (var rl in reachable)
 			{
 				// Out-of-tree files go flat into "External" under a hashed name, so the new name
-				// is recorded in replacedlinks; files under the map's folder keep their relative
-				// path and need no entry.
+				// is recorded in replacedlinks, keyed by where the copies' unchanged relative links
+				// now point; files under the map's folder keep their relative path and need no entry.
 				IUrl outTarget;
 				// Files that are not referenced from the top-level folder will be saved into an external folder
 				if (sourceBase.IsPrefixOf(rl))
@@ -527,7 +530,7 @@ namespace TELTATRO.DitaKit
 				{
 					outTarget = outfolder.AddFolder("External");
 					outTarget = outTarget.AddFile(rl.HashedUrlName);
-					replacedlinks[rl] = outTarget;
+					replacedlinks[new Url(outfolder, rl.ToRelative(sourceBase).ToString())] = outTarget;
 				}
 				//--
 				FileSystem.Shared.CopyFile(rl, outTarget);
@@ -540,8 +543,8 @@ namespace TELTATRO.DitaKit
 			// path under the map's folder still resolve.
 			FileSystem.Shared.CopyFileToFolder(SourceUrl, outfolder);
 
-			// Update the resources based on their new location in the file system, update the resource map to maintain continuity
-			UpdateLinks(replacedlinks);
+			// Update the copies based on their new location in the file system, so the sources stay as they are
+			new DitamapDitaXmlFile(SourceUrl.ToReplacedPrefix(sourceBase, outfolder)).UpdateLinks(replacedlinks);
 		}
 		#endregion File Operations
 
@@ -562,7 +565,8 @@ namespace TELTATRO.DitaKit
 			mReachableFiles = null;
 			foreach (Url u in ReachableFiles)
 			{
-				if (Url.IsDitaFileExtension(u.Extension))
+				// A missing reltable topic, left out of a copy with ignoreMissing, has nothing to update.
+				if (Url.IsDitaFileExtension(u.Extension) && u.DoesFileExist())
 				{
 					DitaXmlFile dxf = new DitaXmlFile();
 					dxf.Load(u);

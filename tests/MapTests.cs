@@ -51,17 +51,17 @@ namespace TELTATRO.DitaKit.Tests
 		}
 
 		[Fact]
-		public void ReachableFiles_WalkSectionsNestedMapsAndRelTable()
+		public void ReachableFiles_WalkSectionsNestedMapsFromTheirFolderOnceAndRelTable()
 		{
-			foreach (string f in "a b c d e f g h i t1".Split(' ')) w.Write("m/" + f + ".dita", Topic);
-			w.Write("m/sub.ditamap", "<map><topicref href=\"i.dita\"/></map>");
+			foreach (string f in "a b c d e f g h n/i t1".Split(' ')) w.Write("m/" + f + ".dita", Topic);
+			w.Write("m/n/sub.ditamap", "<map><topicref href=\"i.dita\"/><topicref href=\"../main.ditamap\" format=\"ditamap\"/></map>");
 			w.Write("m/main.ditamap", "<map><topicref href=\"a.dita\"/><chapter href=\"b.dita\"><topicref href=\"c.dita\"/></chapter>"
 				+ "<frontmatter><topicref href=\"d.dita\"/></frontmatter><topichead><topicref href=\"e.dita\"/></topichead>"
 				+ "<topicgroup><topicref href=\"f.dita\"/></topicgroup><topicref href=\"x.html\" format=\"html\"><topicref href=\"g.dita\"/></topicref>"
-				+ "<topicref href=\"missing.dita\"><topicref href=\"h.dita\"/></topicref><topicref href=\"sub.ditamap\" format=\"ditamap\"/>" + RelTable + "</map>");
+				+ "<topicref href=\"missing.dita\"><topicref href=\"h.dita\"/></topicref><topicref href=\"n/sub.ditamap\" format=\"ditamap\"/>" + RelTable + "</map>");
 
 			DitamapDitaXmlFile map = new DitamapDitaXmlFile(w.U("m/main.ditamap"));
-			Assert.Equal("a b c d e f h i t1".Split(' ').Select(f => f + ".dita"), Names(map.ReachableFiles));
+			Assert.Equal("a.dita b.dita c.dita d.dita e.dita f.dita h.dita n/sub.ditamap n/i.dita main.ditamap t1.dita".Split(' '), Names(map.ReachableFiles));
 
 			w.Write("m/other.ditamap", "<map><topicref href=\"g.dita\"/></map>");
 			map.Load(w.U("m/other.ditamap"));
@@ -87,27 +87,32 @@ namespace TELTATRO.DitaKit.Tests
 		}
 
 		[Fact]
-		public void CopyTo_KeepsPlacesMovesOutsideFilesToExternalAndSkipsMissing()
+		public void CopyTo_KeepsPlacesMovesOutsideFilesToExternalRelinksTheCopiesAndSkipsMissing()
 		{
 			w.Write("m/a.dita", Topic);
-			w.Write("m/sub/b.dita", Topic);
+			w.Write("m/sub/b.dita", Topic.Replace("<title>T</title>", "<title>T</title><xref href=\"../../ext/e.dita\"/>"));
+			w.Write("m/sub/s.ditamap", "<map><topicref href=\"b.dita\"/></map>");
 			w.Write("ext/e.dita", Topic);
 			File.SetAttributes(Path.Combine(w.Dir, "m/a.dita"), FileAttributes.ReadOnly);
-			w.Write("m/main.ditamap", "<map><topicref href=\"a.dita\"/><topicref href=\"sub/b.dita\"/><topicref href=\"../ext/e.dita\"/></map>");
-			w.Write("m/gone.ditamap", "<map><topicref href=\"a.dita\"/><reltable><relrow><relcell><topicref href=\"gone.dita\"/></relcell></relrow></reltable></map>");
+			string main = w.Write("m/main.ditamap", "<map><topicref href=\"a.dita\"/><topicref href=\"sub/s.ditamap\" format=\"ditamap\"/><topicref href=\"../ext/e.dita\"/></map>");
+			w.Write("m/gone.ditamap", "<map><topicref href=\"../ext/e.dita\"/><reltable><relrow><relcell><topicref href=\"gone.dita\"/></relcell></relrow></reltable></map>");
 
 			new DitamapDitaXmlFile(w.U("m/main.ditamap")).CopyTo(w.U("out"));
 			DitamapDitaXmlFile gone = new DitamapDitaXmlFile(w.U("m/gone.ditamap"));
 			Assert.Throws<FileNotFoundException>(() => gone.CopyTo(w.U("out2")));
 			gone.CopyTo(w.U("out3"), true);
-			Assert.True(File.Exists(Path.Combine(w.Dir, "out3/a.dita")));
-
 			string hashed = w.U("ext/e.dita").HashedUrlName;
+			Assert.Equal("External/" + hashed, w.Read("out3/gone.ditamap").At("/map/topicref/@href"));
+
 			Assert.Matches("^[0-9a-f]+\\.dita$", hashed);
-			foreach (string f in new[] { "main.ditamap", "a.dita", "sub/b.dita", "External/" + hashed })
+			foreach (string f in new[] { "main.ditamap", "a.dita", "sub/s.ditamap", "sub/b.dita", "External/" + hashed })
 			{
 				Assert.True(File.Exists(Path.Combine(w.Dir, "out", f)), f);
 			}
+			Assert.Equal("External/" + hashed, w.Read("out/main.ditamap").At("/map/topicref[3]/@href"));
+			Assert.Equal("../External/" + hashed, w.Read("out/sub/b.dita").At("//xref/@href"));
+			Assert.Contains("\"../ext/e.dita\"", File.ReadAllText(main));
+			Assert.Contains("\"../../ext/e.dita\"", File.ReadAllText(Path.Combine(w.Dir, "m/sub/b.dita")));
 			Assert.False(new FileInfo(Path.Combine(w.Dir, "out/a.dita")).IsReadOnly);
 		}
 
