@@ -530,7 +530,7 @@ namespace TELTATRO.DitaKit
 				{
 					outTarget = outfolder.AddFolder("External");
 					outTarget = outTarget.AddFile(rl.HashedUrlName);
-					replacedlinks[new Url(outfolder, rl.ToRelative(sourceBase).ToString())] = outTarget;
+					replacedlinks[rl.ToRelative(sourceBase).ToAbsolute(outfolder)] = outTarget;
 				}
 				//--
 				FileSystem.Shared.CopyFile(rl, outTarget);
