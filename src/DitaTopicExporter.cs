@@ -1,12 +1,9 @@
-using TELTATRO.DitaKit;
 using TELTATRO.CoreKit;
 using TELTATRO.CssKit;
 using TELTATRO.XmlKit;
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Linq;
-using System.Resources;
 using System.Xml;
 
 namespace TELTATRO.DitaKit
@@ -54,7 +51,7 @@ namespace TELTATRO.DitaKit
         private DitaXmlFile mVariableDoc = null;
         private DitaXmlFile mTextPopupDoc = null;
 		private string mCurrentFileTitle = null;
-        private TELTATRO.CoreKit.ILogController mLogger = null;
+        private ILogController mLogger = null;
         private UrlList mSnippetBlockRefs = new UrlList();
         private UrlList mSnippetTextRefs = new UrlList();
         private int mVariableId = 1;
