@@ -156,18 +156,18 @@ namespace TELTATRO.DitaKit
       // Process anchors.  There is normally only one anchor per cell, but this
       // loops to support multiple anchors.  One anchor links to topics of the
       // type defined for the column.
-      foreach (XmlNode reframeTopicRef in mCurrentCell.ChildNodes)
+      foreach (XmlNode cellTopicRef in mCurrentCell.ChildNodes)
       {
 
-        string href = XmlNodeWrapper.GetAttributeString (reframeTopicRef, "href");
+        string href = XmlNodeWrapper.GetAttributeString (cellTopicRef, "href");
 
         if (!string.IsNullOrEmpty (href))
         {
-          Url reframeFile = GetAbsoluteLinkPath (href);
+          Url topicUrl = GetAbsoluteLinkPath (href);
 
           // A topic seen in a later row replaces its earlier relationships instead of merging with
           // them.
-          mRelationshipMap [reframeFile] = ParseRelatedLinks (reframeTopicRef);
+          mRelationshipMap [topicUrl] = ParseRelatedLinks (cellTopicRef);
         }
 
       }

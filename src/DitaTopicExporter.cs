@@ -199,17 +199,17 @@ namespace TELTATRO.DitaKit
 		{
 			XmlNode tgroup = ditaRoot.OwnerDocument.CreateElement("tgroup");
 
-			int uInsertPoint = 0;
+			int insertPoint = 0;
 
-			if (ditaRoot.LookupChild("title") != null) uInsertPoint++;
-			if (ditaRoot.LookupChild("desc") != null) uInsertPoint++;
+			if (ditaRoot.LookupChild("title") != null) insertPoint++;
+			if (ditaRoot.LookupChild("desc") != null) insertPoint++;
 
-			ditaRoot.InsertChildAt(uInsertPoint, tgroup);
+			ditaRoot.InsertChildAt(insertPoint, tgroup);
 
 			while (tgroup.NextSibling != null)
 			{
-				XmlNode toCopy = ditaRoot.RemoveChild(tgroup.NextSibling);
-				tgroup.AppendChild(toCopy);
+				XmlNode toMove = ditaRoot.RemoveChild(tgroup.NextSibling);
+				tgroup.AppendChild(toMove);
 			}
 
 			// The column count comes from the first XHTML row, with colspans summed. For example,
@@ -414,8 +414,8 @@ namespace TELTATRO.DitaKit
 			}
 			if (!string.IsNullOrEmpty(alt))
 			{
-				XmlNode cloneNode = searchNode.AddChild("alt");
-				cloneNode.InnerText = alt;
+				XmlNode altNode = searchNode.AddChild("alt");
+				altNode.InnerText = alt;
 			}
 
 			CopyAttributes(htmlnode, searchNode);
@@ -1156,8 +1156,8 @@ namespace TELTATRO.DitaKit
         /// </summary>
         public string ToRelativeDitaPath(IUrl htmlPath, IUrl ditaPath, IUrl relFolder)
 		{
-			string relFile = null;
-			if (!mTopicIdMap.TryGetValue(htmlPath.ToPathOnly(), out relFile))
+			string topicId = null;
+			if (!mTopicIdMap.TryGetValue(htmlPath.ToPathOnly(), out topicId))
 			{
 				return null;
 			}
@@ -1169,7 +1169,7 @@ namespace TELTATRO.DitaKit
 				oldFragment = htmlPath.Fragment.Substring(1);
 			}
             Url ditaUrl = new Url(ditaPath);
-            ditaUrl.Fragment = relFile;
+            ditaUrl.Fragment = topicId;
 			string retVal = ditaUrl.ToRelative(relFolder).ToString();
 			if (oldFragment != null)
 			{
@@ -1575,9 +1575,9 @@ namespace TELTATRO.DitaKit
 			string link = href.ToRelativeFile(this.TargetUrl).ToString() + "/" + id;
 
             // Create node to host reference
-			XmlNode body = ditanode.AddChild("ph");
+			XmlNode refnode = ditanode.AddChild("ph");
 
-			body.SetAttribute("conref", link);
+			refnode.SetAttribute("conref", link);
 		}
 
 		protected DitaXmlFile GetVariableFile()
