@@ -115,7 +115,7 @@ namespace TELTATRO.DitaKit
 
       if (relationshipMap != null)
       {
-        UrlList colRelatedLinks = new UrlList ();
+        UrlList colRelatedLinks;
 
         // Returns the stored list itself, so changes by the caller alter the map. Null when the
         // topic or column is missing.

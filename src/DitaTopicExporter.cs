@@ -446,17 +446,14 @@ namespace TELTATRO.DitaKit
 			dita_shape.InnerText = dita_shape_val;
 
 			//  coords element
-			shape = htmlarea.GetAttributeString("coords");
 			XmlNode dita_coords = dita_area.AddChild("coords");
-			dita_coords.InnerText = shape;
+			dita_coords.InnerText = htmlarea.GetAttributeString("coords");
 
 			//  Xref element
-			shape = htmlarea.GetAttributeString("href");
 			XmlNode dita_xref = dita_area.AddChild("xref");
-			dita_xref.SetAttribute("href", shape);
+			dita_xref.SetAttribute("href", htmlarea.GetAttributeString("href"));
 
-			shape = htmlarea.GetAttributeString("title");
-			dita_xref.InnerText = shape;
+			dita_xref.InnerText = htmlarea.GetAttributeString("title");
 		}
 
 		protected void ConvertFootnotes(XmlNode htmlnode, XmlNode ditanode)
@@ -818,8 +815,6 @@ namespace TELTATRO.DitaKit
             XmlNode phNode = ditaTag.AddChild("p").AddChild("ph");
             phNode.SetAttribute("id", "snippetText");
             phNode.InnerText = xhtmlTag.InnerText;
-
-            sourceDoc = mTargetDocument.XmlDocument;
 		}
 
 		/// <summary>
@@ -1022,8 +1017,6 @@ namespace TELTATRO.DitaKit
         /// </summary>
         public string LookupDitaType(XmlNode node)
         {
-            string dtype = null;
-
             string cssClass = node.GetAttributeString("class");
             string type = mStylesheet.LookupString(node.Name, cssClass, "mc-dita-type");
             if (!string.IsNullOrEmpty(type))
@@ -1048,7 +1041,7 @@ namespace TELTATRO.DitaKit
                 return cssClass;
             }
 
-            return dtype;
+            return null;
         }
 
 		/// <summary>
@@ -1375,9 +1368,7 @@ namespace TELTATRO.DitaKit
 		/// </summary>
 		protected void ConvertPreBodyElements(XmlNode body)
 		{
-			XmlNode titleNode = null;
-
-			titleNode = mTargetDocument.XmlDocument.CreateElement("title");
+			XmlNode titleNode = mTargetDocument.XmlDocument.CreateElement("title");
 			mDitaRoot.InsertChildAt(0, titleNode);
 			titleNode.InnerText = CurrentFileTitle;
 
@@ -1460,8 +1451,6 @@ namespace TELTATRO.DitaKit
 			ConvertPreBodyElements(xhtmlTag);
 
 			ConvertContent(xhtmlTag, ditaTag);
-
-            sourceDoc = mTargetDocument.XmlDocument;
 		}
 
 		protected void ConvertBoolean(XmlNode htmlnode, XmlNode ditanode)

@@ -513,9 +513,9 @@ namespace TELTATRO.DitaKit
 			// The map walk already skips missing TOC entries, but reltable topics are not checked
 			// there.
 			if (ignoreMissing)
-				reachable = ReachableFiles.Where(rf => rf.DoesFileExist()).Cast<IUrl>();
+				reachable = ReachableFiles.Where(rf => rf.DoesFileExist());
 			else
-				reachable = ReachableFiles.Cast<IUrl>();
+				reachable = ReachableFiles;
 
 			foreach (var rl in reachable)
 			{
