@@ -403,10 +403,10 @@ namespace TELTATRO.DitaKit
 		{
 			//  try to find a dita node to map to and give that dita node this node's attributes
 			XmlNode searchNode = MapToDitaNode(htmlnode, ditanode);
-			// Alt text comes from alt, or from title when alt is empty. With neither, no alt child
-			// is written.
 			ditanode.AppendChild(searchNode);
 
+			// Alt text comes from alt, or from title when alt is empty. With neither, no alt child
+			// is written.
 			string alt = htmlnode.GetAttributeString("alt");
 			if (string.IsNullOrEmpty(alt))
 			{
