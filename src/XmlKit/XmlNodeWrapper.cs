@@ -221,17 +221,22 @@ namespace TELTATRO.XmlKit
 		private static XmlNodeList Collect(XmlNode node, bool deep, string name, string attr, string value)
 		{
 			NodeSnapshot found = new NodeSnapshot();
+			Collect(found.mNodes, node, deep, name, attr, value);
+			return found;
+		}
+
+		private static void Collect(List<XmlNode> found, XmlNode node, bool deep, string name, string attr, string value)
+		{
 			foreach (XmlNode child in node.ChildNodes)
 			{
 				if (child.NodeType != XmlNodeType.Element) continue;
 				string attrValue = attr == null ? null : child.GetAttributeString(attr);
 				if ((name == null || child.Name == name) && (attr == null || (attrValue != null && (value == null || attrValue == value))))
 				{
-					found.mNodes.Add(child);
+					found.Add(child);
 				}
-				if (deep) found.mNodes.AddRange(((NodeSnapshot)Collect(child, true, name, attr, value)).mNodes);
+				if (deep) Collect(found, child, true, name, attr, value);
 			}
-			return found;
 		}
 
 		/// <summary>
