@@ -6,6 +6,7 @@ using System.Xml;
 using TELTATRO.CoreKit;
 using TELTATRO.CssKit;
 using TELTATRO.DitaKit;
+using TELTATRO.XmlKit;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -62,8 +63,7 @@ namespace TELTATRO.DitaKit.Tests
 		public XmlDocument Read(string relative)
 		{
 			XmlDocument doc = new XmlDocument();
-			XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Parse, XmlResolver = null };
-			using (XmlReader reader = XmlReader.Create(Path.Combine(Dir, relative), settings)) doc.Load(reader);
+			XmlDocumentWrapper.Load(doc, U(relative));
 			return doc;
 		}
 
